@@ -1,0 +1,9 @@
+namespace miniCPF
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    class oldStuff
+    {
+    }
+}
