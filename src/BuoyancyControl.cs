@@ -4,7 +4,7 @@ namespace miniCPF
 {
     public static class BuoyancyControl
     {
-        private struct PlatVel
+        internal struct PlatVel
         {
             public const double K = 80.0;
             public const double Ti = 50000;
@@ -31,7 +31,7 @@ namespace miniCPF
             public static int uCPS = 0;
         }
 
-        private struct Depth
+        internal struct Depth
         {
             public const double K = 0.6;
             public const double Ti = 1000000.0;

@@ -149,81 +149,81 @@ namespace miniCPF
             sbTemp.Clear();
             //Write out the velocity/depth PID constants.
             sbTemp.Append("PlatVel/Depth PID K = ");
-            sbTemp.Append(Program.PID_depth.K.ToString());
+            sbTemp.Append(BuoyancyControl.Depth.K.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(Program.PID_vel.K.ToString());
+            sbTemp.Append(BuoyancyControl.PlatVel.K.ToString());
             lock (loggerLock)
             {
                 write(ColumnNums.comment, getPrefix(sbTemp));
             }
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Ti = ");
-            sbTemp.Append(Program.PID_depth.Ti.ToString());
+            sbTemp.Append(BuoyancyControl.Depth.Ti.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(Program.PID_vel.Ti.ToString());
+            sbTemp.Append(BuoyancyControl.PlatVel.Ti.ToString());
             lock (loggerLock)
             {
                 write(ColumnNums.comment, getPrefix(sbTemp));
             }
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Td = ");
-            sbTemp.Append(Program.PID_depth.Td.ToString());
+            sbTemp.Append(BuoyancyControl.Depth.Td.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(Program.PID_vel.Td.ToString());
+            sbTemp.Append(BuoyancyControl.PlatVel.Td.ToString());
             lock (loggerLock)
             {
                 write(ColumnNums.comment, getPrefix(sbTemp));
             }
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Tf = ");
-            sbTemp.Append(Program.PID_depth.Tf.ToString());
+            sbTemp.Append(BuoyancyControl.Depth.Tf.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(Program.PID_vel.Tf.ToString());
+            sbTemp.Append(BuoyancyControl.PlatVel.Tf.ToString());
             lock (loggerLock)
             {
                 write(ColumnNums.comment, getPrefix(sbTemp));
             }
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Tt = ");
-            sbTemp.Append(Program.PID_depth.Tt.ToString());
+            sbTemp.Append(BuoyancyControl.Depth.Tt.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(Program.PID_vel.Tt.ToString());
+            sbTemp.Append(BuoyancyControl.PlatVel.Tt.ToString());
             lock (loggerLock)
             {
                 write(ColumnNums.comment, getPrefix(sbTemp));
             }
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID B = ");
-            sbTemp.Append(Program.PID_depth.B.ToString());
+            sbTemp.Append(BuoyancyControl.Depth.B.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(Program.PID_vel.B.ToString());
+            sbTemp.Append(BuoyancyControl.PlatVel.B.ToString());
             lock (loggerLock)
             {
                 write(ColumnNums.comment, getPrefix(sbTemp));
             }
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID uLow = ");
-            sbTemp.Append(Program.PID_depth.uLow.ToString());
+            sbTemp.Append(BuoyancyControl.Depth.uLow.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(Program.PID_vel.uLow.ToString());
+            sbTemp.Append(BuoyancyControl.PlatVel.uLow.ToString());
             lock (loggerLock)
             {
                 write(ColumnNums.comment, getPrefix(sbTemp));
             }
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID uHigh = ");
-            sbTemp.Append(Program.PID_depth.uHigh.ToString());
+            sbTemp.Append(BuoyancyControl.Depth.uHigh.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(Program.PID_vel.uHigh.ToString());
+            sbTemp.Append(BuoyancyControl.PlatVel.uHigh.ToString());
             lock (loggerLock)
             {
                 write(ColumnNums.comment, getPrefix(sbTemp));
             }
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID h = ");
-            sbTemp.Append(Program.PID_depth.h.ToString());
+            sbTemp.Append(BuoyancyControl.Depth.h.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append(Program.PID_vel.h.ToString());
+            sbTemp.Append(BuoyancyControl.PlatVel.h.ToString());
             lock (loggerLock)
             {
                 write(ColumnNums.comment, getPrefix(sbTemp));

@@ -283,5 +283,16 @@ namespace miniCPF
             sbPrefix.Append(comment);
             return sbPrefix;
         }
+
+        /// <summary>
+        /// Returns, for Program.MessageQueue, the prefixed line of a received sentence without its
+        /// line end and zero padding.
+        /// </summary>
+        public static byte[] getNewLogArray(byte[] inArray)
+        {
+            sbTemp.Clear();
+            sbTemp.Append(new string(Encoding.UTF8.GetChars(inArray)).TrimEnd('\0', '\r', '\n'));
+            return Encoding.UTF8.GetBytes(getPrefix(sbTemp).ToString());
+        }
     }
 }
