@@ -454,7 +454,9 @@ namespace miniCPF
             // the record.
             logFile.Write(inQStruct.byteArray, 0, Array.IndexOf(inQStruct.byteArray, (Byte)0));
             //and all other output ports.
-            BTConsole.SendLine(sbWrite);
+            sbRecord.Clear();
+            sbRecord.Append(Encoding.UTF8.GetChars(inQStruct.byteArray, 0, Array.IndexOf(inQStruct.byteArray, (Byte)0)));
+            BTConsole.SendLine(sbRecord);
 
         }
         

@@ -122,23 +122,23 @@ namespace miniCPF
                         DR.Write(true);
                         SPM.Write(false);
                         timerState = 1;
-                        SBE41Timer.Change(0, 50);
+                        SBE41Timer.Change(50, 50);
                         break;
                 case 1: 
                         DR.Write(false);
                         timerState = 2;
-                        SBE41Timer.Change(0, 150);
+                        SBE41Timer.Change(150, 150);
                         break;                
                 case 2: 
                         serialTX.Write(false);
                         timerState = 3;
-                        SBE41Timer.Change(0, 150);
+                        SBE41Timer.Change(150, 150);
                         break;
                 case 3:
                         SPM.Write(true);
                         serialTX.Write(true);
                         timerState = 4;
-                        SBE41Timer.Change(0, 50);
+                        SBE41Timer.Change(50, 50);
                         break;
                 case 4:
                         // The pin has to be released before the port is reopened, or the serial
@@ -146,7 +146,7 @@ namespace miniCPF
                         serialTX.Dispose();
                         SBE41Port.Open();
                         timerState = 0;
-                        SBE41Timer.Change(0, 2600);
+                        SBE41Timer.Change(2600, 2600);
                         break;
                 default:
                         break;
