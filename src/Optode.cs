@@ -246,7 +246,7 @@ namespace miniCPF
         private static void parseOptodeSample(byte[] inByteArray)
         {
             measurementIndex = 0;
-            startIndex = Array.IndexOf(inByteArray, '\t');
+            startIndex = Array.IndexOf(inByteArray, (byte)'\t');
             Array.Clear(optodeMeasurements, 0, optodeMeasurements.Length);
 
             // The reply is read as 22 tab-separated fields; only the odd ones from 3 to 21 hold
@@ -258,11 +258,11 @@ namespace miniCPF
                 {
                     // The last field has no tab after it, so it ends at the first zero byte; this
                     // relies on the buffer having been cleared before the message was copied in.
-                    endIndex = Array.IndexOf(inByteArray, 0);
+                    endIndex = Array.IndexOf(inByteArray, (byte)0);
                 }
                 else
                 {
-                    endIndex = Array.IndexOf(inByteArray, '\t', startIndex + 1);
+                    endIndex = Array.IndexOf(inByteArray, (byte)'\t', startIndex + 1);
                 }
                 switch (i)
                 {
@@ -314,10 +314,10 @@ namespace miniCPF
             parseOptodeSample(inQStruct.byteArray);
 
             sbLogMsg.Clear(); sbLogPrefix.Clear();
-            // Of the parsed values, only TOpt, TCPhase and C2RPh are written to the engineering
+            // Of the parsed values, only TOpt, TCPhase and C1RPh are written to the engineering
             // log.
             sbLogMsg = EngrLogger.formatRecord(EngrLogger.ColumnNums.comment, EngrLogger.getPrefix(inQStruct.timeStamp, inQStruct.state, optodeComment),
-                EngrLogger.ColumnNums.TOpt, optodeMeasurements[(int)OptodeSampleFields.TOpt], EngrLogger.ColumnNums.TPhase, optodeMeasurements[(int)OptodeSampleFields.TCPhase], EngrLogger.ColumnNums.RPhase, optodeMeasurements[(int)OptodeSampleFields.C2RPh]);
+                EngrLogger.ColumnNums.TOpt, optodeMeasurements[(int)OptodeSampleFields.TOpt], EngrLogger.ColumnNums.TPhase, optodeMeasurements[(int)OptodeSampleFields.TCPhase], EngrLogger.ColumnNums.RPhase, optodeMeasurements[(int)OptodeSampleFields.C1RPh]);
 
             Array.Clear(qS.byteArray, 0, qS.byteArray.Length);
             Array.Copy(System.Text.Encoding.UTF8.GetBytes(sbLogMsg.ToString()), qS.byteArray, sbLogMsg.Length);

@@ -1063,7 +1063,7 @@ namespace miniCPF
 
                 }
                 //process sQ
-                if (sQ.Count > 0)
+                while (sQ.Count > 0)
                 {
                     processSQ();
                 }
