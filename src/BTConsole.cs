@@ -60,7 +60,7 @@ namespace miniCPF
             sbTemp.AppendLine();
             Array.Clear(byteTemp, 0, byteTemp.Length);
             Array.Copy(System.Text.Encoding.UTF8.GetBytes(sbTemp.ToString()), byteTemp, sbTemp.Length);
-            consolePort.Write(byteTemp, 0, byteTemp.Length);
+            consolePort.Write(byteTemp, 0, sbTemp.Length);
         }// end SendLine Method
 
         public static void CloseConsolePort()

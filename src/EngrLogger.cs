@@ -113,7 +113,7 @@ namespace miniCPF
             {
                 // Uses the character count as the byte count, which matches only while the header
                 // stays ASCII.
-                logFile.Write(Encoding.UTF8.GetBytes(columnNames.ToString()), 0, columnNames.Length);
+                logFile.Write(Encoding.UTF8.GetBytes(columnNames.ToString() + Environment.NewLine), 0, columnNames.Length + Environment.NewLine.Length);
             }
 
             // Header goes first so a console client can label the following columns.

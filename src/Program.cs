@@ -1236,7 +1236,7 @@ namespace miniCPF
                 {
                     // write the raw message to the engineering log
                     sbPMQ.Clear();
-                    sbPMQ.Append(Encoding.UTF8.GetChars(dequeueMessage));
+                    sbPMQ.Append(Encoding.UTF8.GetChars(dequeueMessage, 0, Array.IndexOf(dequeueMessage, (byte)0)));
                     EngrLogger.write(EngrLogger.ColumnNums.comment,
                         sbPMQ);
                 }
