@@ -12,6 +12,7 @@ Usage: python3 instruments.py [COMMAND ...]  -- with a command, runs it here and
 """
 import os
 import pty
+import select
 import subprocess
 import sys
 import termios
@@ -108,7 +109,8 @@ def main():
                 command, elmo_command = elmo_command.split(b";", 1)
                 with open("elmo", "ab") as f:
                     f.write(command + b";\n")
-            time.sleep(0.01)
+            # Wakes as soon as a port has bytes, so a reply is passed on before its sender ends.
+            select.select([m for n, m in masters.items() if n != "COM4" or com4_open], [], [], 0.01)
     except KeyboardInterrupt:
         pass
     finally:
