@@ -27,6 +27,7 @@ namespace miniCPF.Tests
         readonly Process instruments;
         readonly StringBuilder consoleText = new StringBuilder();
         readonly StringWriter debugOutput = new StringWriter();
+        readonly TextWriter debugWriter; // locks itself around each write
         Process reader;
 
         public RunFolder()
@@ -36,7 +37,7 @@ namespace miniCPF.Tests
             instruments = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\"") { WorkingDirectory = Folder });
             WaitUntil(() => File.Exists(Path.Combine(Folder, "console")) && File.Exists(Path.Combine(Folder, "SPI2")), 10);
             Directory.SetCurrentDirectory(Folder);
-            Console.SetOut(TextWriter.Synchronized(debugOutput));
+            Console.SetOut(debugWriter = TextWriter.Synchronized(debugOutput));
             StartReader();
             MainThread = new Thread(Program.Main) { IsBackground = true };
             MainThread.Start();
@@ -50,7 +51,7 @@ namespace miniCPF.Tests
         /// <summary>What the program printed with Debug.Print, each log record among it.</summary>
         public string DebugText
         {
-            get { return debugOutput.ToString(); }
+            get { lock (debugWriter) return debugOutput.ToString(); }
         }
 
         public int Mark()
