@@ -1106,6 +1106,7 @@ namespace miniCPF
                         runPVPID = false;
                         runDepthPID = false;
                         EngrLogger.write(EngrLogger.ColumnNums.comment, EngrLogger.getPrefix(BBVError));
+                        stateEntry = true;
                         CPFState = CPFStates.EmergencyAscend;
                     }
                     // The flag is cleared only after the scan, so one pending ADC request is
@@ -1205,6 +1206,7 @@ namespace miniCPF
                         runDepthPID = false;
                         EngrLogger.write(EngrLogger.ColumnNums.comment, EngrLogger.getPrefix(DepthError));
                         CPFStateTimer = null;
+                        stateEntry = true;
                         CPFState = CPFStates.EmergencyAscend;
                     }
 
@@ -1222,6 +1224,7 @@ namespace miniCPF
                         // This dereferences CPFStateTimer, so it would throw if an emergency path
                         // had already set it to null; the Descend-state check limits when it runs.
                         CPFStateTimer.Change(configFile.anchorTimeout, configFile.timeoutDefaultPeriod);
+                        stateEntry = true;
                         CPFState = CPFStates.Anchor;
                     }
 

@@ -222,12 +222,15 @@ namespace miniCPF.Tests
         {
             MissionConfigFile.descendTable[0].parkTime = new TimeSpan(0, 5, 0);
             run.SetFile("SPI2", Bellows50Spi);
-            run.SetFile("ctd", "12.00, 20.0000, 35.0000");
+            run.SetFile("ctd", "1.00, 20.0000, 35.0000");
             Thread.Sleep(15000);
             int mark = run.Mark();
             run.Type("$GO\r\n");
+            run.WaitForLine(mark, 40, "Descend", "State Entry");
+            run.SetFile("ctd", "12.00, 20.0000, 35.0000");
             run.WaitForState(Program.CPFStates.Anchor, 40);
             run.WaitForLine(mark, 10, "Descend", "Bottom detected based on pressure variance value");
+            run.WaitForLine(mark, 10, "\tAnchor ", "State Entry");
             int elmo = run.ElmoCount();
             RunFolder.InvokeStateTimer();
             run.WaitForState(Program.CPFStates.DeAnchor, 10);
@@ -246,6 +249,7 @@ namespace miniCPF.Tests
             run.SetFile("SPI2", Bellows50Spi.Replace("F204 3AB4", "F204 4000"));
             run.WaitForState(Program.CPFStates.EmergencyAscend, 10);
             run.WaitForLine(mark, 10, "Battery Bus Voltage below threshold");
+            run.WaitForLine(mark, 10, "EmergencyAscend", "State Entry");
             RunFolder.WaitUntil(() => run.ElmoCommandsSince(elmo).SkipWhile(c => c != "ST;").Contains("JV=40000;"), 10, "extend into band");
             run.SetFile("SPI2", DefaultSpi.Replace("F004 5050", "F004 4000"));
             RunFolder.WaitUntil(() => Elmo.motorStopped, 10, "stop in band");
@@ -262,6 +266,7 @@ namespace miniCPF.Tests
             run.SetFile("ctd", "600.00, 20.0000, 35.0000");
             run.WaitForLine(mark, 10, "Current depth exceeds max pressure");
             run.WaitForState(Program.CPFStates.EmergencyAscend, 10);
+            run.WaitForLine(mark, 10, "EmergencyAscend", "State Entry");
             RunFolder.WaitUntil(() => run.ElmoCommandsSince(elmo).SkipWhile(c => c != "ST;").Contains("JV=-40000;"), 10, "retract into band");
             run.SetFile("SPI2", DefaultSpi.Replace("F004 5050", "F004 4000"));
             RunFolder.WaitUntil(() => Elmo.motorStopped, 10, "stop in band");
