@@ -49,6 +49,7 @@ namespace miniCPF
             if (count >= capacity)
                 throw new InvalidOperationException("Queue is full");
 
+            Array.Clear(buffer[head], 0, buffer[head].Length);
             Array.Copy(byteArray, buffer[head], byteArray.Length);           
             head = (head + 1) % capacity;
             count++;

@@ -102,5 +102,19 @@ namespace miniCPF.Tests
             Assert.EndsWith("\tFile Name = " + file + new string('\t', 21), lines[1]);
             Assert.EndsWith("\tLogger record\t\t1.500000" + new string('\t', 19), lines.Last());
         }
+
+        [Fact]
+        public void Step25_ByteQueueSlotReusedByAShortMessageHoldsNoOlderTail()
+        {
+            ByteQueue queue = new ByteQueue();
+            for (int n = 0; n < 512; n++)
+            {
+                queue.Enqueue(Encoding.UTF8.GetBytes("File Upload Successful"));
+                queue.Dequeue();
+            }
+            queue.Enqueue(Encoding.UTF8.GetBytes("State Entry"));
+            byte[] message = queue.Dequeue();
+            Assert.Equal("State Entry", Encoding.UTF8.GetString(message).TrimEnd('\0'));
+        }
     }
 }
