@@ -62,17 +62,18 @@ namespace miniCPF.Tests
         [Fact]
         public void Step22_PidOutputsBecomeElmoJogsOfTheRightSignWithinTheLimits()
         {
-            int elmo = run.ElmoCount();
             BuoyancyControl.resetPVPID();
             Assert.Equal(50.0, BuoyancyControl.PIDPlatformVelocity(1.0, 0.0).u);
             Assert.False(Elmo.valveOpen);
+            RunFolder.WaitForElmo("MO=1;", "JV=100000;", "BG;");
             BuoyancyControl.resetPVPID();
             Assert.Equal(-50.0, BuoyancyControl.PIDPlatformVelocity(-1.0, 0.0).u);
             Assert.True(Elmo.valveOpen);
+            RunFolder.WaitForElmo("MO=1;", "JV=-100000;", "BG;");
             BuoyancyControl.resetDepthPID();
             BuoyancyControl.PIDLogValues deeper = BuoyancyControl.PIDDepth(10.0, 2.0);
             Assert.Equal(-5.322353, deeper.u, 6);
-            RunFolder.WaitUntil(() => run.ElmoCommandsSince(elmo).Where(c => c.StartsWith("JV=")).SequenceEqual(new[] { "JV=100000;", "JV=-100000;", "JV=-10644;" }), 5, "three jogs");
+            RunFolder.WaitForElmo("MO=1;", "JV=-10644;", "BG;");
         }
 
         [Fact]
@@ -80,13 +81,14 @@ namespace miniCPF.Tests
         {
             Elmo.extendBellows(-300);
             Assert.False(Elmo.valveOpen);
+            RunFolder.WaitForElmo("MO=1;", "JV=300;", "BG;");
             Elmo.retractBellows(1500);
             Assert.True(Elmo.valveOpen);
+            RunFolder.WaitForElmo("MO=1;", "JV=-1500;", "BG;");
             Elmo.stopMotor();
             Assert.False(Elmo.valveOpen);
             Assert.True(Elmo.motorStopped);
-            RunFolder.WaitUntil(() => File.ReadAllLines("elmo").TakeLast(11).SequenceEqual(new[] { "MO=1;", "JV=300;", "BG;", "MO=1;", "JV=-1500;", "BG;",
-                "MO=1;", "JV=0;", "BG;", "ST;", "MO=0;" }), 5, "extend, retract and stop commands");
+            RunFolder.WaitForElmo("MO=1;", "JV=0;", "BG;", "ST;", "MO=0;");
         }
 
         [Fact]

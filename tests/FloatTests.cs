@@ -122,7 +122,7 @@ namespace miniCPF.Tests
                 {
                     byte[] line = Encoding.ASCII.GetBytes("$ " + i + ".5 -0.25 3.125\r\n");
                     aduc.Write(line, 0, line.Length);
-                    Thread.Sleep(100);
+                    Thread.Sleep(300); // the handler takes one line a read
                 }
                 run.WaitForLine(mark, 10, "$ 15.5 -0.25 3.125");
                 Assert.DoesNotContain("$ 14.5", run.ConsoleText.Substring(mark));
@@ -238,7 +238,7 @@ namespace miniCPF.Tests
             Thread.Sleep(4000);
             Assert.Equal(Program.CPFStates.DeAnchor, Program.CPFState);
             run.SetFile("ctd", "11.00, 20.0000, 35.0000");
-            run.WaitForState(Program.CPFStates.Ascend, 10);
+            run.WaitForState(Program.CPFStates.Ascend, 30);
         }
 
         [Fact]

@@ -114,6 +114,15 @@ namespace miniCPF.Tests
             return File.ReadAllLines("elmo").Length;
         }
 
+        /// <summary>
+        /// Waits until these are the last commands in `elmo`: each Elmo call starts with
+        /// DiscardOutBuffer, which drops what the stand-in has not yet read of the call before.
+        /// </summary>
+        public static void WaitForElmo(params string[] commands)
+        {
+            WaitUntil(() => File.ReadAllLines("elmo").TakeLast(commands.Length).SequenceEqual(commands), 5, "Elmo commands " + string.Join(" ", commands));
+        }
+
         public static void InvokeStateTimer()
         {
             typeof(Program).GetMethod("CPFStateTimerCallback", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null });
