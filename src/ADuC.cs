@@ -64,6 +64,7 @@ namespace miniCPF
             catch
             {
                 Debug.Print("ADuC Read Exception");
+                ADuCPortBytesToRead = 0;
             }
 
             for (int i = 0; i < ADuCPortBytesToRead; i++)
@@ -92,7 +93,7 @@ namespace miniCPF
                             Debug.Print(sb.ToString());
                         }
                         Array.Clear(ADuCPortInByteArray, 0, ADuCPortInByteArray.Length);
-                        Array.Clear(ADuCPortReadBytes, 0, ADuCPortReadBytes.Length);
+                        Array.Clear(ADuCPortReadBytes, 0, i + 1);
                     }
                     else if (ADuCPortInByteArrayIndex < ADuCPortInByteArray.Length - 1)
                     {
@@ -114,6 +115,7 @@ namespace miniCPF
             parserJ = -1; // Indicates not yet in a field
             fieldNum = 0;   // Use this to direct the data
             fieldSign = 1;
+            decimalPtIndex = -1;
             parserI = 0;
 
             while (parserI < inArray.Length)

@@ -104,6 +104,7 @@ namespace miniCPF
             catch
             {
                 Debug.Print("Console Read Exception");
+                consolePortBytesToRead = 0;
             }//end catch   
 
             for (int i = 0; i < consolePortBytesToRead; i++)
@@ -130,7 +131,7 @@ namespace miniCPF
                         consolePortInBytesIndex = 0;
                         messageNum++;
                         Array.Clear(consolePortInBytes, 0, consolePortInBytes.Length);
-                        Array.Clear(consolePortReadBytes, 0, consolePortReadBytes.Length);
+                        Array.Clear(consolePortReadBytes, 0, i + 1);
                     }
                     else if (consolePortInBytesIndex < consolePortInBytes.Length - 1)
                     {

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Microsoft.SPOT;
 
 namespace miniCPF
@@ -44,6 +45,7 @@ namespace miniCPF
             tail = head;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Enqueue(byte[] byteArray) 
         {
             if (count >= capacity)
@@ -55,6 +57,7 @@ namespace miniCPF
             count++;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public byte[] Dequeue() 
         {
             Array.Clear(returnArray, 0, returnArray.Length);

@@ -180,10 +180,12 @@ namespace miniCPF
         private static void portDataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
         {
             portBytesToRead = ElmoPort.BytesToRead;
+            if (portBytesToRead > portReadBytes.Length)
+            {
+                portBytesToRead = portReadBytes.Length;
+            }
             try
             {
-                // A count above the 128-byte buffer throws here and is caught below, leaving the
-                // bytes in the port.
                 ElmoPort.Read(portReadBytes, 0, portBytesToRead);
             }
             catch

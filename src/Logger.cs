@@ -21,7 +21,7 @@ namespace miniCPF
         private static VolumeInfo sdVol;
         private static FileStream logFile;
         private static DateTime timeNow;
-        private static byte[] writeArray = new byte[264];
+        private static byte[] writeArray = new byte[4096];
         private static char token = '\t';
         private static bool fileOpen = false;
         private static int lastValueIndex = 0;
@@ -201,7 +201,7 @@ namespace miniCPF
                 // byte count only while the row is plain ASCII.
                 Array.Copy(Encoding.UTF8.GetBytes(sbWrite.ToString()), writeArray, sbWrite.Length);
                 // The row length is taken as the index of the first zero byte, so the buffer must
-                // hold one more byte than the encoded row; a row of 264 bytes or more throws in
+                // hold one more byte than the encoded row; a row of 4096 bytes or more throws in
                 // Array.Copy before this point.
                 logFile.Write(writeArray, 0, Array.IndexOf(writeArray, (byte)0));
                 BTConsole.SendLine(sbWrite);

@@ -206,6 +206,7 @@ namespace miniCPF
             catch
             {
                 Debug.Print("Optode Port Read Exception");
+                numPortBytes = 0;
             }
 
             for (int i = 0; i < numPortBytes; i++)

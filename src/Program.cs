@@ -318,7 +318,7 @@ namespace miniCPF
                         stateTimedout = false;
                         lock (programLock)
                         {
-                            MessageQueue.Enqueue(Encoding.UTF8.GetBytes(EngrLogger.getPrefix(sbStateTimedout).ToString()));
+                            MessageQueue.Enqueue(Encoding.UTF8.GetBytes(EngrLogger.getPrefix(sbStateExit).ToString()));
                         }
                         // Each transition arms the timeout for the state being entered; the timer
                         // value belongs to the next state, not the current one.
@@ -1199,7 +1199,7 @@ namespace miniCPF
 
 
                     // max pressure check, begin emergency ascend
-                    if (lpfResults.LPFPressure > 500.0)
+                    if ((CPFState != CPFStates.EmergencyAscend) && (lpfResults.LPFPressure > 500.0))
                     {
                         Elmo.stopMotor();
                         runPVPID = false;
@@ -1215,7 +1215,7 @@ namespace miniCPF
 
                     //determine bottom
                     if (((lpfResults.pressureVariance > -0.01) && (lpfResults.pressureVariance < 0.01) && (pressure > 10.0)) &&
-                        (CPFState == CPFStates.Descend))
+                        (CPFState == CPFStates.Descend) && !parked)
                     {
                         EngrLogger.write(EngrLogger.ColumnNums.comment, EngrLogger.getPrefix(BottomDetect));
                         Elmo.stopMotor();

@@ -141,7 +141,7 @@ namespace miniCPF
         private static void parseRMC()
         {
             tokenCounter = 0;
-            // Only the first 80 bytes are searched for commas. Reads up to j+12 still fall inside
+            // Only the first 80 bytes are searched for commas. Reads up to j+13 still fall inside
             // the 128-byte array.
             for (int j = 0; j < 80; j++)
             {
@@ -174,7 +174,7 @@ namespace miniCPF
                         // Longitude is dddmm.mmmmm with the point at j+6, so "01131.00000" gives
                         // 11 + 31/60 ≈ 11.5167.
                         lon = (((RMCByteArray[j + 1] - 48) * 100.0 + (RMCByteArray[j + 2] - 48) * 10.0 + (RMCByteArray[j + 3] - 48) + ((RMCByteArray[j + 4] - 48) * 10.0 + (RMCByteArray[j + 5] - 48) + (RMCByteArray[j + 7] - 48) * 0.1 + (RMCByteArray[j + 8] - 48) * 0.01 + (RMCByteArray[j + 9] - 48) * 0.001 + (RMCByteArray[j + 10] - 48) * 0.0001 + (RMCByteArray[j + 11] - 48) * 0.00001) / 60.0));
-                        if (RMCByteArray[j + 12] == 87) //E or W
+                        if (RMCByteArray[j + 13] == 87) //E or W
                         {
                             lon = (-1.0 * lon);
                         }

@@ -5,6 +5,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace miniCPF.Tests
@@ -96,13 +97,16 @@ namespace miniCPF.Tests
         {
             Logger.init();
             Logger.write(Logger.ColumnNums.comment, Logger.getPrefix(new StringBuilder("Logger record")), Logger.ColumnNums.pressure, 1.5);
+            Logger.write(new object[] { Logger.ColumnNums.comment, Logger.getPrefix(new StringBuilder("Full row")) }
+                .Concat(Enumerable.Range(1, 20).SelectMany(c => new object[] { (Logger.ColumnNums)c, 1234.5 })).ToArray());
             string file = Logger.fileName.ToString();
             Logger.closeFile();
             string[] lines = File.ReadAllLines(file);
             Assert.StartsWith("Date\tTime\tState\tComment\tPressure Timestamp\tPressure\t", lines[0]);
             Assert.EndsWith("\tLat\tLon", lines[0]);
             Assert.EndsWith("\tFile Name = " + file + new string('\t', 21), lines[1]);
-            Assert.EndsWith("\tLogger record\t\t1.500000" + new string('\t', 19), lines.Last());
+            Assert.EndsWith("\tLogger record\t\t1.500000" + new string('\t', 19), lines[lines.Length - 2]);
+            Assert.EndsWith("\tFull row\t" + string.Concat(Enumerable.Repeat("1234.500000\t", 20)), lines.Last());
         }
 
         [Fact]
@@ -117,6 +121,34 @@ namespace miniCPF.Tests
             queue.Enqueue(Encoding.UTF8.GetBytes("State Entry"));
             byte[] message = queue.Dequeue();
             Assert.Equal("State Entry", Encoding.UTF8.GetString(message).TrimEnd('\0'));
+        }
+
+        [Fact]
+        public void Step26_ByteQueueKeepsEveryMessageEnqueuedFromTwoThreadsAtOnce()
+        {
+            for (int round = 0; round < 20; round++)
+            {
+                ByteQueue queue = new ByteQueue();
+                Barrier start = new Barrier(2);
+                Thread[] senders = "AB".Select(c => new Thread(() =>
+                {
+                    start.SignalAndWait();
+                    for (int n = 0; n < 200; n++)
+                    {
+                        queue.Enqueue(new[] { (byte)c });
+                    }
+                })).ToArray();
+                Array.ForEach(senders, t => t.Start());
+                Array.ForEach(senders, t => t.Join());
+                // A CTD reply may come in between: the SBE41 still wakes after Main has ended.
+                string received = "";
+                while (queue.Count > 0)
+                {
+                    received += (char)queue.Dequeue()[0];
+                }
+                Assert.Equal(200, received.Count(c => c == 'A'));
+                Assert.Equal(200, received.Count(c => c == 'B'));
+            }
         }
     }
 }

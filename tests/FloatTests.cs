@@ -78,8 +78,9 @@ namespace miniCPF.Tests
             }
             run.Type("GO\r\n");
             run.Type("$GOGOGOGOGOGOGOGOGO\r\n");
-            run.Type("$dir\r\n");
+            run.Type("$dir\r\n$FOO2\r\n");
             run.WaitForLine(mark, 10, "Processing Console Command: dir\t");
+            run.WaitForLine(mark, 10, "Processing Console Command: FOO2\t");
             Thread.Sleep(3500);
             Assert.DoesNotContain("Processing Console Command: GOGO", run.ConsoleText.Substring(mark));
             Assert.Equal(Program.CPFStates.PreMissionDelay, Program.CPFState);
@@ -118,17 +119,14 @@ namespace miniCPF.Tests
             int mark = run.Mark();
             using (FileStream aduc = RunFolder.OpenOwnPort("COM2", ADuC.Init))
             {
-                for (int i = 1; i <= 15; i++)
-                {
-                    byte[] line = Encoding.ASCII.GetBytes("$ " + i + ".5 -0.25 3.125\r\n");
-                    aduc.Write(line, 0, line.Length);
-                    Thread.Sleep(300); // the handler takes one line a read
-                }
+                byte[] lines = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(1, 15).Select(i => "$ " + i + ".5 -0.25 3.125\r\n")));
+                aduc.Write(lines, 0, lines.Length);
                 run.WaitForLine(mark, 10, "$ 15.5 -0.25 3.125");
                 Assert.DoesNotContain("$ 14.5", run.ConsoleText.Substring(mark));
             }
             double[] volts = ADuC.parseADuC(Encoding.ASCII.GetBytes("$ 12.75 -0.5 3.0\r\n"));
             Assert.Equal(new[] { 12.75, -0.5, 3.0 }, volts.Take(3));
+            Assert.Equal(new[] { 12.0, 1.5 }, ADuC.parseADuC(Encoding.ASCII.GetBytes("$ 12 1.5\r\n")).Take(2));
         }
 
         [Fact]
@@ -184,18 +182,20 @@ namespace miniCPF.Tests
             run.WaitForLine(mark, 10, "ABSetBellows", "State timed out");
             run.WaitForState(Program.CPFStates.AutoballastRetract, 10);
 
-            MissionConfigFile.descendTable[0].parkTime = new TimeSpan(0, 0, 7);
+            MissionConfigFile.descendTable[0].depth = 11.0;
+            MissionConfigFile.descendTable[0].parkTime = new TimeSpan(0, 0, 40);
             MissionConfigFile.ascendTable[0].parkTime = new TimeSpan(0, 0, 4);
             MissionConfigFile.parkSamplePeriod = new TimeSpan(0, 0, 3);
             int elmo = run.ElmoCount();
             run.SetFile("ctd", "0.50, 20.0000, 35.0000");
             run.WaitForState(Program.CPFStates.Descend, 20);
             RunFolder.WaitUntil(() => run.ElmoCommandsSince(elmo).Any(c => c.StartsWith("JV=-") && c != "JV=-5000;"), 10, "velocity PID retract");
-            run.SetFile("ctd", "2.50, 20.0000, 35.0000");
-            run.WaitForLine(mark, 20, "Descend", "Starting park period = 00:00:07");
+            run.SetFile("ctd", "12.00, 20.0000, 35.0000");
+            run.WaitForLine(mark, 20, "Descend", "Starting park period = 00:00:40");
             run.WaitForLine(mark, 10, "Descend", "Sampling Instruments");
-            run.WaitForLine(mark, 20, "Descend", "Exiting Park Period");
+            run.WaitForLine(mark, 60, "Descend", "Exiting Park Period");
             run.WaitForState(Program.CPFStates.Ascend, 10);
+            Assert.DoesNotContain("Bottom detected", run.ConsoleText.Substring(mark));
             mark = run.Mark();
             run.SetFile("ctd", "0.80, 20.0000, 35.0000");
             run.WaitForLine(mark, 20, "Ascend", "Starting park period = 00:00:04");
@@ -220,6 +220,7 @@ namespace miniCPF.Tests
         [Fact]
         public void Step12_BottomAnchorsThenDeAnchorsIntoAscend()
         {
+            MissionConfigFile.descendTable[0].depth = 20.0;
             MissionConfigFile.descendTable[0].parkTime = new TimeSpan(0, 5, 0);
             run.SetFile("SPI2", Bellows50Spi);
             run.SetFile("ctd", "1.00, 20.0000, 35.0000");
@@ -270,6 +271,8 @@ namespace miniCPF.Tests
             RunFolder.WaitUntil(() => run.ElmoCommandsSince(elmo).SkipWhile(c => c != "ST;").Contains("JV=-40000;"), 10, "retract into band");
             run.SetFile("SPI2", DefaultSpi.Replace("F004 5050", "F004 4000"));
             RunFolder.WaitUntil(() => Elmo.motorStopped, 10, "stop in band");
+            Thread.Sleep(7000);
+            Assert.Single(Regex.Matches(run.ConsoleText.Substring(mark), "Current depth exceeds max pressure"));
             run.SetFile("ctd", "0.10, 20.0000, 35.0000");
         }
 

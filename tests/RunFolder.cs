@@ -94,7 +94,7 @@ namespace miniCPF.Tests
                 byte[] bytes = Encoding.ASCII.GetBytes(text);
                 console.Write(bytes, 0, bytes.Length);
             }
-            Thread.Sleep(300); // the console takes one line a read
+            Thread.Sleep(300); // the program takes the line before the next is typed
         }
 
         public void SetFile(string name, string text)
