@@ -16,7 +16,7 @@ namespace miniCPF
         /// Created with a very long due time and period so it does not fire until Main sets a real
         /// timeout with Change.
         /// </summary>
-        private static Timer CPFStateTimer = new Timer(CPFStateTimerCallback, null, (int)1000000,(int) 1000000);
+        private static Timer CPFStateTimer = new Timer(CPFStateTimerCallback, null, 1000000, 1000000);
         private static Timer ADCTimer;
 
         private static EngrTests engrTest = EngrTests.none;
@@ -138,7 +138,7 @@ namespace miniCPF
             
 
             // create repeating timer that triggers ADC reads
-            ADCTimer = new Timer(ADCTimerCallback, null, (int)1000, (int)3000);
+            ADCTimer = new Timer(ADCTimerCallback, null, 1000, 3000);
             // Waits long enough for the first ADC flag and instrument messages to arrive before
             // the initial queue processing.
             Thread.Sleep(3000);
@@ -312,7 +312,7 @@ namespace miniCPF
                         depthTableNum = 0;
                         // clear console command
                         sbConsoleCommand.Clear();
-                        sbConsoleCommand.Append("NONE"); //consoleCommandNONE
+                        sbConsoleCommand.Append(consoleCommandNONE);
                         // set exit condition flags
                         stateEntry = true;
                         stateTimedout = false;
