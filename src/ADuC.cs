@@ -84,7 +84,7 @@ namespace miniCPF
                     {
                         ADuCPortInByteArrayIndex = 0;
                         messageNum++;
-                        if (messageNum % 15 == 0)
+                        if (messageNum % configFile.aducEnqueueDecimator == 0)
                         {
                             lock (ADuCLock) { Program.MessageQueue.Enqueue(ADuCPortInByteArray); }
 

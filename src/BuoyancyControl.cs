@@ -6,15 +6,15 @@ namespace miniCPF
     {
         internal struct PlatVel
         {
-            public const double K = 80.0;
-            public const double Ti = 50000;
-            public const double Td = 10;
-            public const double Tf = 2;
-            public const double Tt = 100;
-            public const double B = 1;
-            public const double uLow = -50.0;
-            public const double uHigh = 50.0;
-            public const double h = 3.0;
+            public const double K = configFile.KPlatVel;
+            public const double Ti = configFile.TiPlatVel;
+            public const double Td = configFile.TdPlatVel;
+            public const double Tf = configFile.TfPlatVel;
+            public const double Tt = configFile.TtPlatVel;
+            public const double B = configFile.BPlatVel;
+            public const double uLow = configFile.uLowPlatVel;
+            public const double uHigh = configFile.uHighPlatVel;
+            public const double h = configFile.hPlatVel;
 
             public static double den = 34.0;
             public static double p1 = 4.0 / den;
@@ -33,15 +33,15 @@ namespace miniCPF
 
         internal struct Depth
         {
-            public const double K = 0.6;
-            public const double Ti = 1000000.0;
-            public const double Td = 0.2;
-            public const double Tf = 2.0;
-            public const double Tt = 1000000.0;
-            public const double B = 1;
-            public const double uLow = -50.0;
-            public const double uHigh = 50.0;
-            public const double h = 3.0;
+            public const double K = configFile.KDepth;
+            public const double Ti = configFile.TiDepth;
+            public const double Td = configFile.TdDepth;
+            public const double Tf = configFile.TfDepth;
+            public const double Tt = configFile.TtDepth;
+            public const double B = configFile.BDepth;
+            public const double uLow = configFile.uLowDepth;
+            public const double uHigh = configFile.uHighDepth;
+            public const double h = configFile.hDepth;
 
             public static double den = 34.0;
             public static double p1 = 4.0 / den;

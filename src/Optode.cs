@@ -66,7 +66,7 @@ namespace miniCPF
 
         public static void init()
         {
-            qS.byteArray = new byte[512];
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
 
             // A Read waits at most 5000 ms before it throws.
             optodePort.ReadTimeout = 5000;
@@ -92,7 +92,7 @@ namespace miniCPF
         public static void wakeUp()
         {
             Array.Clear(txBytes, 0, txBytes.Length);
-            txBytes = System.Text.Encoding.UTF8.GetBytes("\r");
+            txBytes = System.Text.Encoding.UTF8.GetBytes(wakeUpCmd);
             optodePort.Write(txBytes, 0, wakeUpCmd.Length);
         }
 

@@ -349,7 +349,7 @@ namespace miniCPF
                             if (!Elmo.retracting)
                             {
                                 //retract the bellows
-                                Elmo.retractBellows(40000);
+                                Elmo.retractBellows(configFile.SOSetBellowsJV);
                             }
                         }
                         else if (bellowsPosition < 51.0)
@@ -357,7 +357,7 @@ namespace miniCPF
                             if (!Elmo.extending)
                             {
                                 //extend the bellows
-                                Elmo.extendBellows(40000);
+                                Elmo.extendBellows(configFile.SOSetBellowsJV);
                             }
                         }
                         else
@@ -528,7 +528,7 @@ namespace miniCPF
                             if (!Elmo.retracting)
                             {
                                 //retract the bellows
-                                Elmo.retractBellows(20000); //retract half speed
+                                Elmo.retractBellows(configFile.ABSetBellowsJV); //retract half speed
                             }
                         }
                         else if (bellowsPosition < 49.5)
@@ -536,7 +536,7 @@ namespace miniCPF
                             if (!Elmo.extending)
                             {
                                 // extend the bellows
-                                Elmo.extendBellows(20000); //half speed
+                                Elmo.extendBellows(configFile.ABSetBellowsJV); //half speed
                             }
                         }
                         else
@@ -576,12 +576,12 @@ namespace miniCPF
                                 MessageQueue.Enqueue(Encoding.UTF8.GetBytes(EngrLogger.getPrefix(sbStateEntry).ToString()));
                             }
                             //retract the bellows at 50%
-                            Elmo.retractBellows(5000);
+                            Elmo.retractBellows(configFile.ABRetractJV);
                             stateEntry = false;
                         }
                         // Retracting makes the float sink; reaching 0.3 pressure shows it has left
                         // the surface.
-                        if (pressure >= .3) //retract until this pressure is achieved
+                        if (pressure >= configFile.ABDepthThreshold) //retract until this pressure is achieved
                         {
                             Elmo.stopMotor();
                             stateEntry = true;
@@ -849,7 +849,7 @@ namespace miniCPF
                                 }
                             }
                         }
-                        else if (pressure < 0.35)
+                        else if (pressure < configFile.surfacePressure)
                         {
                             Elmo.stopMotor();
                             runPVPID = false;
@@ -916,12 +916,12 @@ namespace miniCPF
                                 MessageQueue.Enqueue(Encoding.UTF8.GetBytes(EngrLogger.getPrefix(sbStateEntry).ToString()));
                             }
                             //start extending the bellows until VEL grows positive
-                            Elmo.extendBellows(10000);
+                            Elmo.extendBellows(configFile.deanchorJV);
                             stateEntry = false;
                         }
                         // DeAnchor extends slowly until the filtered velocity reaches 0.02, taken
                         // as the float lifting off.
-                        if (lpfResults.LPFVel >= .02)
+                        if (lpfResults.LPFVel >= configFile.deanchorVelocityThreshold)
                         {
                             Elmo.stopMotor();
                             stateEntry = true;
@@ -995,7 +995,7 @@ namespace miniCPF
                             if (!Elmo.extending)
                             {
                                 //extend the bellows
-                                Elmo.extendBellows(40000);
+                                Elmo.extendBellows(configFile.EAJV);
                             }
                         }
                         else if (bellowsPosition > 70.0)
@@ -1003,7 +1003,7 @@ namespace miniCPF
                             if (!Elmo.retracting)
                             {
                                 //retract the bellows
-                                Elmo.retractBellows(40000);
+                                Elmo.retractBellows(configFile.EAJV);
                             }
                         }
                         else
@@ -1014,7 +1014,7 @@ namespace miniCPF
                         {
                             // On first reaching the surface a position message is sent at once;
                             // after that one is sent every EASendPeriod indefinitely.
-                            if (pressure <= 0.35) //if we're considered on the surface, start looping sbds forever
+                            if (pressure <= configFile.surfacePressure) //if we're considered on the surface, start looping sbds forever
                             {
                                 Iridium.sendPositionSBD();
                                 EALastSendTime = Microsoft.SPOT.Hardware.Utility.GetMachineTime();
@@ -1076,13 +1076,13 @@ namespace miniCPF
                     // 22.8125 - 2.28125 = -0.14 before offset correction, and 0.5 V gives about
                     // 9.13; the band checks elsewhere (49.5-52, 68-70) compare against this scaled
                     // value.
-                    bellowsPosition = CN0254Volts[0] * 22.8125 + -2.28125; // linear scale 0.5" - 10.5".  .09375V = 0.5"
+                    bellowsPosition = CN0254Volts[0] * configFile.cn0254CH0Scale + configFile.cn0254CH0Offset; // linear scale 0.5" - 10.5".  .09375V = 0.5"
                     // Bus volts scale from channel 1; for example 3.2 V reads 3.2 * 9.304 - 1.734
                     // = 28.04, just above the 28.0 emergency threshold below.
-                    batteryBusVolts = CN0254Volts[1] * 9.304 + -1.734;
-                    batteryBusAmps = CN0254Volts[2]*1.6956+-0.0794;
-                    amps12V = CN0254Volts[3] * 2.5 + 0.0;
-                    amps33V = CN0254Volts[4] * 2.5 + 0.0;
+                    batteryBusVolts = CN0254Volts[1] * configFile.cn0254CH1Scale + configFile.cn0254CH1Offset;
+                    batteryBusAmps = CN0254Volts[2] * configFile.cn0254CH2Scale + configFile.cn0254CH2Offset;
+                    amps12V = CN0254Volts[3] * configFile.cn0254CH3Scale + configFile.cn0254CH3Offset;
+                    amps33V = CN0254Volts[4] * configFile.cn0254CH4Scale + configFile.cn0254CH4Offset;
                     if (verbosityLevel > 2)
                     {
                         EngrLogger.write(
@@ -1096,7 +1096,7 @@ namespace miniCPF
 
                     // Low bus voltage forces EmergencyAscend from any other state; the state check
                     // keeps this from re-entering every ADC cycle once already ascending.
-                    if ((CPFState != CPFStates.EmergencyAscend) && (batteryBusVolts < 28.0))
+                    if ((CPFState != CPFStates.EmergencyAscend) && (batteryBusVolts < configFile.minBatteryBusVolts))
                     {
                         Elmo.stopMotor();
                         // Dropping the timer reference means no further timeouts drive the state
@@ -1199,7 +1199,7 @@ namespace miniCPF
 
 
                     // max pressure check, begin emergency ascend
-                    if ((CPFState != CPFStates.EmergencyAscend) && (lpfResults.LPFPressure > 500.0))
+                    if ((CPFState != CPFStates.EmergencyAscend) && (lpfResults.LPFPressure > configFile.maxPressure))
                     {
                         Elmo.stopMotor();
                         runPVPID = false;
@@ -1214,7 +1214,7 @@ namespace miniCPF
 
 
                     //determine bottom
-                    if (((lpfResults.pressureVariance > -0.01) && (lpfResults.pressureVariance < 0.01) && (pressure > 10.0)) &&
+                    if (((lpfResults.pressureVariance > -0.01) && (lpfResults.pressureVariance < 0.01) && (pressure > configFile.anchorPressureMinimum)) &&
                         (CPFState == CPFStates.Descend) && !parked)
                     {
                         EngrLogger.write(EngrLogger.ColumnNums.comment, EngrLogger.getPrefix(BottomDetect));

@@ -105,7 +105,7 @@ namespace miniCPF
             SPM.Write(true);
             // The first wake cycle starts 500 ms after Init. After that, the callback reschedules
             // the timer itself at each step.
-            SBE41Timer = new Timer(SBE41TimerCallback, null, 500, 3000);
+            SBE41Timer = new Timer(SBE41TimerCallback, null, 500, configFile.SBE41SamplePeriod);
         }
         static void SBE41TimerCallback(Object state)
         {
