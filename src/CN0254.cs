@@ -7,7 +7,7 @@ namespace miniCPF
 {
     class CN0254
     {
-        static SPI.Configuration CN2054Config = new SPI.Configuration(
+        static SPI.Configuration CN0254Config = new SPI.Configuration(
             (Cpu.Pin)18,           // chip select pin
             false,                 // chip select active low
             100,                   // chip select setup time
@@ -18,7 +18,7 @@ namespace miniCPF
             SPI.SPI_module.SPI2
             );
 
-        static SPI CN2054spi = new SPI(CN2054Config);
+        static SPI CN0254spi = new SPI(CN0254Config);
 
         static ushort[] txData = new ushort[1];
         static ushort[] rxData = new ushort[1];
@@ -57,7 +57,7 @@ namespace miniCPF
 
                 for (int j = 0; j < numAverages + numBogusChannels; j++)
                 {
-                    CN2054spi.WriteRead(txData, rxData);
+                    CN0254spi.WriteRead(txData, rxData);
                     if (j > (numBogusChannels - 1))
                     {
                         voltAccum = voltAccum + (-0.0001904 * rxData[0]) + 6.2721743;
